@@ -1,0 +1,9 @@
+using System.Text.Json.Nodes;
+
+namespace ZenreNo.Agent;
+
+/// <summary>
+/// CanControl defaults to true when not given.
+/// </summary>
+public sealed record AudioSnapshot(int Volume, bool Muted,
+    bool CanControl = true);
