@@ -2,7 +2,9 @@ using System.Drawing;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Diagnostics;
+#if WINDOWS
 using System.Windows.Forms;
+#endif
 
 namespace EldeRia.Agent;
 
@@ -36,6 +38,7 @@ public static class Pairing
         return null;
     }
 
+#if WINDOWS
     /// Asks the user for the connection code; null when cancelled or left blank.
     public static string? AskCode(string? error = null)
     {
@@ -87,6 +90,7 @@ public static class Pairing
         // A blank or whitespace-only code counts as cancelled and returns null.
         return f.ShowDialog() == DialogResult.OK && box.Text.Trim().Length > 0 ? box.Text.Trim() : null;
     }
+#endif
 
     public static void OpenSite()
     {

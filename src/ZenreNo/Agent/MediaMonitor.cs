@@ -171,8 +171,8 @@ public sealed class MediaMonitor : BackgroundService
             App: MediaAppName.Friendly(session.SourceAppUserModelId),
             Title: props.Title ?? "", Artist: props.Artist ?? "", Album: props.AlbumTitle ?? "",
             Playing: playing,
-            PositionMs: sourcePositionMs,
-            DurationMs: trackDurationMs,
+            PosMs: sourcePositionMs,
+            DurMs: trackDurationMs,
             ArtId: Art?.Id ?? 0,
             CanSeek: playback.Controls.IsPlaybackPositionEnabled,
             PlaybackRate: playbackRate
@@ -181,7 +181,7 @@ public sealed class MediaMonitor : BackgroundService
     }
 
     /// <summary>Play/pause/skip/seek, wired to the phone.</summary>
-    public async Task<bool> Control(string action, long? ms)
+    public async Task<bool> Control(string action, long? ms = null)
     {
         if (_mgr?.GetCurrentSession() is { } s)
         {
