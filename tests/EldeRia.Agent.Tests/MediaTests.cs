@@ -41,6 +41,17 @@ public class MediaTests
     }
 
     [Fact]
+    public void App_names_are_short_and_never_empty()
+    {
+        Assert.Equal("Media Player", MediaAppName.Friendly("Microsoft.ZuneMusic_8wekyb3d8bbwe!Microsoft.ZuneMusic"));
+        Assert.Equal("Edge", MediaAppName.Friendly("MSEdge"));
+        Assert.Equal("App", MediaAppName.Friendly("Acme.Tunes_1a2b3c!App"));
+        Assert.Equal("foobar2000", MediaAppName.Friendly(@"C:\Program Files\foobar2000\foobar2000.exe"));
+        Assert.Equal("Winamp", MediaAppName.Friendly("Winamp_5.9"));
+        Assert.Equal("Media", MediaAppName.Friendly(""));
+    }
+
+    [Fact]
     public void Timeline_advances_playing_positions_within_the_track()
     {
         Assert.Equal(13000, MediaTimeline.AdvancePositionMs(10000, 2000, true, 1.5, 0));
