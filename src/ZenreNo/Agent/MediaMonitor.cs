@@ -44,9 +44,6 @@ public sealed class MediaMonitor : BackgroundService
                 catch (Exception e)
                 {
                     _log.LogDebug("media: {Msg}", e.Message);
-                    // A failed poll clears the snapshot so readers see no media rather than stale
-                    // data.
-                    _snap = null;
                 }
                 await Task.Delay(1000, ct);
             }
@@ -94,6 +91,12 @@ public sealed class MediaMonitor : BackgroundService
         try
         {
             await PollCore(ct);
+        }
+        catch when (!ct.IsCancellationRequested)
+        {
+            // A failed poll clears the snapshot so readers see no media rather than stale data.
+            _snap = null;
+            throw;
         }
         finally
         {
