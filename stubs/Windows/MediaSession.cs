@@ -4,7 +4,6 @@
 //   {"app": "Spotify.exe", "playing": true,
 //    "tracks": [{"title": "…", "artist": "…", "album": "…", "seconds": 215, "cover": "a.png"}]}
 // The cover path is relative to the file. Without the setting or the file there is no session.
-using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text.Json;
 using Windows.Foundation;
 using Windows.Storage.Streams;
@@ -26,10 +25,7 @@ namespace Windows.Storage.Streams
         ulong Size { get; }
         string ContentType { get; }
     }
-}
 
-namespace System.Runtime.InteropServices.WindowsRuntime
-{
     /// A cover file opened as a WinRT stream, with the content type its extension names.
     internal sealed class FileRandomAccessStream(string path) : IRandomAccessStreamReference, IRandomAccessStreamWithContentType
     {

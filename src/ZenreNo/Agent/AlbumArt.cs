@@ -1,8 +1,3 @@
-using System.Collections.Concurrent;
-using System.Runtime.InteropServices.WindowsRuntime;
-using ZenreNo.Agent;
-using Windows.Storage.Streams;
-
 namespace ZenreNo.Agent;
 
 /// <summary>

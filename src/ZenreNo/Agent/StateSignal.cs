@@ -1,10 +1,6 @@
 using System;
-using System.Collections.Concurrent;
 using System.Linq;
-using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading;
-using ZenreNo.Agent;
-using Windows.Storage.Streams;
 
 namespace ZenreNo.Agent;
 
