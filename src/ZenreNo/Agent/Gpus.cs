@@ -153,11 +153,11 @@ internal static partial class Gpus
             // Lines that do not start with an integer index, such as headers and blank lines, are
             // skipped.
             if (first <= 0 || !int.TryParse(raw[..first].Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var nvIdx)) continue;
-            var third = raw.LastIndexOf(',');
+            var last = raw.LastIndexOf(',');
             // With only one comma, everything after it is the name and the driver is empty.
-            var name = (third > first ? raw[(first + 1)..third] : raw[(first + 1)..]).Trim();
+            var name = (last > first ? raw[(first + 1)..last] : raw[(first + 1)..]).Trim();
             if (name.Length == 0) continue;
-            var driver = third > first ? raw[(third + 1)..].Trim() : "";
+            var driver = last > first ? raw[(last + 1)..].Trim() : "";
             // A repeated index overwrites the earlier entry. An empty or "[N/A]" driver becomes
             // null.
             names[nvIdx] = (name, driver.Length > 0 && driver != "[N/A]" ? driver : null);

@@ -217,11 +217,11 @@ internal sealed partial class WindowsGpu : IDisposable
             var systemMem = BinaryPrimitives.ReadUInt64LittleEndian(storageInfo.AsSpan(16));
             // perf data caps: max fan RPM at offset 24, max temperature at offset 28
             var caps = new byte[40];
-            bool gotVersion = Query(info.hAdapter, 63, caps) == 0;
+            bool gotCaps = Query(info.hAdapter, 63, caps) == 0;
             uint maxFanRpm = BinaryPrimitives.ReadUInt32LittleEndian(caps.AsSpan(24));
             // Fan and temperature caps are trusted only when the caps query succeeded; a zero max
             // fan RPM means the adapter reports no fan.
-            double? tempMax = gotVersion ? Gpus.TempMaxFromCaps(BinaryPrimitives.ReadUInt32LittleEndian(caps.AsSpan(28))) : null;
+            double? tempMax = gotCaps ? Gpus.TempMaxFromCaps(BinaryPrimitives.ReadUInt32LittleEndian(caps.AsSpan(28))) : null;
             bool integrated = (adapterType & 0x20) != 0;
             var nameBytes = new byte[2 * 1040]; // adapter registry info, the adapter string comes first
             string name = "GPU";
@@ -231,8 +231,8 @@ internal sealed partial class WindowsGpu : IDisposable
                 // terminator takes the whole span.
                 var chars = MemoryMarshal.Cast<byte, char>(nameBytes.AsSpan(..520));
                 var z = chars.IndexOf('\0');
-                var n2 = new string(z < 0 ? chars : chars[..z]).Trim();
-                if (n2.Length > 0) name = n2;
+                var adapterString = new string(z < 0 ? chars : chars[..z]).Trim();
+                if (adapterString.Length > 0) name = adapterString;
             }
             _adapters.Add(new Adapter(
                 $"{info.LuidHigh:x8}_{info.LuidLow:x8}",
@@ -244,7 +244,7 @@ internal sealed partial class WindowsGpu : IDisposable
                 gotStorage && systemMem > 0 ? Math.Round(systemMem / GiB, 2) : null,
                 drivers.GetValueOrDefault(name),
                 tempMax,
-                gotVersion && maxFanRpm != 0));
+                gotCaps && maxFanRpm != 0));
         }
     }
 
