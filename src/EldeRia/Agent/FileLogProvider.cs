@@ -31,7 +31,7 @@ public sealed class FileLogProvider : ILoggerProvider
     /// Only the last dot-separated segment of the category is kept, so a namespaced type name logs
     /// as its bare class name.
     /// </summary>
-    public ILogger CreateLogger(string category) => new L(this, category.Split('.').Last());
+    public ILogger CreateLogger(string category) => new FileLogger(this, category.Split('.').Last());
     public void Dispose() => _w.Dispose();
 
     private void Write(string line)
@@ -41,7 +41,7 @@ public sealed class FileLogProvider : ILoggerProvider
         lock (_lock) { try { _w.WriteLine(line); } catch { } }
     }
 
-    private sealed class L(FileLogProvider p, string cat) : ILogger
+    private sealed class FileLogger(FileLogProvider p, string cat) : ILogger
     {
         public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
         public bool IsEnabled(LogLevel level) => level >= LogLevel.Information;
